@@ -20,6 +20,12 @@ namespace Tests
             string input = Path.GetTempFileName();
             string output = Path.GetTempFileName();
             File.WriteAllText(input, "dwell=0.5\nidle=1.25\nlength=4\n10\n90\n180\n400\n");
+            using (Teldenex device = new Teldenex())
+            {
+                // A valid sweep step, so that closing the window validates it without a message box.
+                device.Connect();
+                device.SetAttenStep(1);
+            }
             using (MainForm form = new MainForm())
             {
                 form.Show();
