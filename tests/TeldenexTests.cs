@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using FenriRix;
 using Xunit;
@@ -123,7 +124,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ProfileIndexAndLengthAreClamped()
+        public void ProfileElementsAreKeptAndClamped()
         {
             using (Teldenex device = new Teldenex())
             {
@@ -136,6 +137,14 @@ namespace Tests
                 device.GetProfileElement(70);
                 Assert.Equal(77, device.TeldenexState.Profile[49]);
                 device.SetProfileLength(0);
+
+                // A device with a serial number of 8400 or lower has element 19 written back after
+                // each call; it keeps the value last set.
+                typeof(Teldenex).GetField("mNeedProfileFix", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(device, true);
+                device.SetProfileElement(19, 45);
+                device.GetFrequency();
+                device.GetProfileElement(19);
+                Assert.Equal(45, device.TeldenexState.Profile[19]);
             }
         }
     }

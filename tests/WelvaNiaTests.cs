@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -14,6 +15,28 @@ namespace Tests
 {
     public class WelvaNiaTests
     {
+        /// <summary>
+        /// Runs the action, closing each message box that it opens, and gives their captions.
+        /// </summary>
+        private static List<string> ClosingMessageBoxes(Action action)
+        {
+            List<string> captions = new List<string>();
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.GetType().Name == "MessageBoxForm").ToArray())
+                    {
+                        captions.Add(box.Text);
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return captions;
+        }
+
         [Fact]
         public void MainFormShowsTheDeviceAndLoadsAndSavesAProfile()
         {
@@ -59,26 +82,36 @@ namespace Tests
             Assert.Equal(0u, profile.IdleTime);
             Assert.Equal(3u, profile.ProfileLength);
             Assert.Equal(new float[] { 0, 12.5f, 360 }, profile.Profile.Take(3).ToArray());
+
+            // A line with no '=' is warned of, and the rest is still read.
+            File.WriteAllText(input, "dwell\nlength=2\n");
+            Assert.Single(ClosingMessageBoxes(() => profile.ImportProfile(input, 360, 5000, 5000)));
+            Assert.Equal(1u, profile.DwellTime);
+            Assert.Equal(2u, profile.ProfileLength);
         }
 
         [Fact]
-        public void ProfileExportWritesPointDecimalsInAnyCulture()
+        public void ProfileExportWritesPointDecimalsAndImportReadsThemInAnyCulture()
         {
             string output = Path.GetTempFileName();
             ProfileIO profile = new ProfileIO { DwellTime = 1500, IdleTime = 20, ProfileLength = 2 };
             profile.Profile[0] = 12.5f;
             profile.Profile[1] = 300;
+            ProfileIO imported = new ProfileIO();
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try
             {
                 profile.ExportProfile(output);
+                imported.ImportProfile(output, 360, 5000, 5000);
             }
             finally
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
             Assert.Equal(new[] { "dwell=1.500", "idle=0.020", "length=2", "12.5", "300.0" }, File.ReadAllLines(output));
+            Assert.Equal(new UInt32[] { 1500, 20, 2 }, new UInt32[] { imported.DwellTime, imported.IdleTime, imported.ProfileLength });
+            Assert.Equal(new float[] { 12.5f, 300 }, imported.Profile.Take(2).ToArray());
         }
 
         [Theory]
@@ -92,6 +125,26 @@ namespace Tests
             {
                 box.Text = text;
                 Assert.Equal(valid, box.IsValidated);
+            }
+        }
+
+        [Fact]
+        public void LeavingANumericEntryRestoresOrRoundsBadText()
+        {
+            using (Form form = new Form())
+            {
+                NumericEntryTextBox empty = new NumericEntryTextBox("Step", 1, 10, 1.0, "deg");
+                NumericEntryTextBox offset = new NumericEntryTextBox("Offset", -10, 10, 0.1, "deg");
+                form.Controls.Add(empty);
+                form.Controls.Add(offset);
+                form.Show();
+                offset.Text = "-2.75";
+                Assert.Equal(2, ClosingMessageBoxes(() => form.ValidateChildren()).Count);
+                // No valid text was ever entered, so the box stays empty and not valid.
+                Assert.Equal("", empty.Text);
+                Assert.False(empty.IsValidated);
+                Assert.Equal((-2.8).ToString("0.0"), offset.Text);
+                Assert.True(offset.IsValidated);
             }
         }
 

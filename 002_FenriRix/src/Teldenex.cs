@@ -257,7 +257,10 @@ namespace FenriRix
                     }
                 }
                 else  // couldn't get detailed info
+                {
+                    HIDImports.SetupDiDestroyDeviceInfoList(hardwareDeviceInfo);
                     throw new Exception("SetupDiGetDeviceInterfaceDetail failed on index " + i);
+                }
             }
 
             // if we got through all available devices without finding a match,
@@ -1103,6 +1106,8 @@ namespace FenriRix
             mBuff[4] = (byte)((phaseangle >> 8) & 0xFF);
             mBuff[7] = (byte)(index & 0xFF);
             WriteReport();
+            // Keeps the cache in step, so ProtectProfile writes back this value.
+            mTeldenexState.Profile[index] = phaseangle;
         }
 
         /// <summary>
@@ -1328,8 +1333,9 @@ namespace FenriRix
 
         private void ClearReport()
         {
-            // Clear our output report buffer.
+            // Clear our output report buffer, and any reply signal left by a read that timed out.
             Array.Clear(mBuff, 0, REPORT_LENGTH);
+            mReadDone.Reset();
         }
 
         /// <summary>

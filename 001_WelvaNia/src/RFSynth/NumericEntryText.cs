@@ -43,6 +43,8 @@ namespace RFSynth
             m_strRange = m_MinRange.ToString("0.0") + " to " + m_MaxRange.ToString("0.0");
 
             err = new ErrorProvider();
+            // The starting text is empty, which is not a number.
+            err.Tag = ErrorTags.NonNumericError;
         }
 
         /// <summary>
@@ -118,9 +120,8 @@ namespace RFSynth
             // A resolution under 0.05 rounds to 0, and the modulus below then divides by zero.
             testResInt = (Int32)System.Math.Round(testRes, 0, System.MidpointRounding.AwayFromZero);
 
-            // Negative values give a negative remainder and so pass this check.
             ResModulus = intTestScale % testResInt;
-            if (ResModulus > 0)
+            if (ResModulus != 0)
             {
                 err.Tag = ErrorTags.ResolutionOffLimitError;
                 err.SetError(this, "Please enter a value with resolution limited to "
@@ -160,8 +161,8 @@ namespace RFSynth
             if (e.SuppressKeyPress)
                 System.Media.SystemSounds.Beep.Play();
 
-            // Handled is set even for allowed keys; suppression is driven by SuppressKeyPress.
-            e.Handled = true;
+            // Only suppressed keys are handled; allowed keys go on to the edit control.
+            e.Handled = e.SuppressKeyPress;
             base.OnKeyDown(e);
         }
 
@@ -170,7 +171,6 @@ namespace RFSynth
             m_strRange = m_MinRange.ToString("0.0") + " to " + m_MaxRange.ToString("0.0");
 
             double testResult; // case of error = none - parse should be ok
-            // err.Tag is null until the first text change; unboxing null here throws.
             if ((ErrorTags)err.Tag == ErrorTags.NoError)
             {
                 bool parseResult = Double.TryParse(this.Text, out testResult);
@@ -215,8 +215,8 @@ namespace RFSynth
                 case (int)ErrorTags.ResolutionTooFineError:
                     MessageBox.Show("Value will be rounded to be within resolution of "
                         + m_Resolution.ToString("0.0") + ".", m_quantity, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    // Rounds the rejected text instead of restoring it; the result is not checked
-                    // against the range again.
+                    // Rounds the rejected text instead of restoring it; OnTextChanged checks the
+                    // result again.
                     testResult = RoundToResolution(this.Text);
                     this.Text = testResult.ToString("0.0");
                     break;
@@ -231,8 +231,10 @@ namespace RFSynth
             }
             e.Cancel = false;
             this.SelectedText = "";
-            // Resets the state so the next Validating without edits takes the NoError path.
-            err.Tag = ErrorTags.NoError;
+            // Resets the state so the next Validating without edits takes the NoError path, unless
+            // the restored or rounded text is still not valid.
+            if (IsValidNumber(this.Text))
+                err.Tag = ErrorTags.NoError;
             base.OnValidating(e);
         }
 
@@ -250,25 +252,26 @@ namespace RFSynth
             if (parseResult)
             {
                 double downInt = System.Math.Truncate(testResult);
-                // Negatives use the magnitude of the fraction and add it back to the truncated
-                // part, e.g. -2.7 gives -2 + 1.0 = -1.0, not -3.0.
+                // Negatives round the magnitude of the fraction and take it away from the
+                // truncated part, e.g. -2.75 gives -2 - 0.8 = -2.8.
                 double frac = System.Math.Abs(testResult - downInt);
+                double sign = (testResult < 0) ? -1.0 : 1.0;
 
                 // if resolution is .1dB then just round to 1 decimal point
                 if (m_Resolution < 0.4999)
                 {
                     testResult = System.Math.Round(frac, 1, MidpointRounding.AwayFromZero);
-                    testResult = testResult + downInt;
+                    testResult = sign * testResult + downInt;
                     return testResult;
                 }
                 
                 // else resolution is 0.5db then round to nearest 0.5 without rounding to 1 dB resolution
-                if (frac == 0.5)
+                if (frac >= 0.25 && frac < 0.75)
                 {
-                    // Only an exact .5 stays at .5; e.g. 2.3 goes down to 2.0 and 2.6 up to 3.0.
+                    // Fractions from .25 up to .75 go to .5; e.g. 2.3 goes to 2.5 and 2.8 up to 3.0.
                     testResult = 0.5;
                 }
-                else if (frac > 0.5)
+                else if (frac >= 0.75)
                 {
                     testResult = 1.0;
                 }
@@ -276,7 +279,7 @@ namespace RFSynth
                 {
                     testResult = 0.0;
                 }
-                testResult = testResult + downInt;
+                testResult = sign * testResult + downInt;
                 return testResult;
             }
             else // number entered was non-numeric
@@ -339,7 +342,7 @@ namespace RFSynth
             testResInt = (Int32)System.Math.Round(testRes, 0, System.MidpointRounding.AwayFromZero);
 
             ResModulus = intTestScale % testResInt;
-            if (ResModulus > 0)
+            if (ResModulus != 0)
             {
                 return false;
             }
@@ -347,11 +350,20 @@ namespace RFSynth
             return true;
         }
 
+        /// <summary>
+        /// Disposes the error provider with the control.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                err.Dispose();
+            base.Dispose(disposing);
+        }
+
         public bool IsValidated
         {
             get
             {
-                // Throws before the first text change, while err.Tag is still null.
                 return (((ErrorTags)err.Tag == ErrorTags.NoError));
             }
         }

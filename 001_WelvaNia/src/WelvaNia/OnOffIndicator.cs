@@ -53,6 +53,8 @@ namespace WelvaNia
             // Filling the rectangle still draws a circle, because a PathGradientBrush paints only
             // inside its ellipse path.
             graphics.FillRectangle(brush, bounds);
+            brush.Dispose();
+            path.Dispose();
         }
 
         public OnOffState State

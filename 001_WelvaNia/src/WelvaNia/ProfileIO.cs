@@ -43,10 +43,11 @@ namespace WelvaNia
 
                     if(line.StartsWith("dwell", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // A "dwell" line with no '=' yields a single part, so parts[1] throws
-                        // IndexOutOfRangeException.
+                        // A "dwell" line with no '=' yields a single part, which does not parse.
+                        // Numbers are read with '.' decimals, as ExportProfile writes them.
                         parts = line.Split(delimiters, 2, StringSplitOptions.None);
-                        convert_result = Double.TryParse(parts[1], out dwell_time);
+                        convert_result = Double.TryParse(parts[parts.Length - 1], NumberStyles.Float | NumberStyles.AllowThousands,
+                            CultureInfo.InvariantCulture, out dwell_time);
                         // File holds seconds, max_dwell is in milliseconds; e.g. max_dwell 5000
                         // accepts 0 < dwell < 5.0, and 0.25 becomes 250.
                         if (dwell_time > 0 && dwell_time < (max_dwell / 1000.0))
@@ -64,7 +65,8 @@ namespace WelvaNia
                     else if(line.StartsWith("idle", StringComparison.InvariantCultureIgnoreCase))
                     {
                         parts = line.Split(delimiters, 2, StringSplitOptions.None);
-                        convert_result = Double.TryParse(parts[1], out idle_time);
+                        convert_result = Double.TryParse(parts[parts.Length - 1], NumberStyles.Float | NumberStyles.AllowThousands,
+                            CultureInfo.InvariantCulture, out idle_time);
                         // Same seconds-to-milliseconds scaling as dwell; out-of-range values keep
                         // the previous IdleTime silently.
                         if (idle_time > 0 && idle_time < (max_idle / 1000.0))
@@ -81,7 +83,8 @@ namespace WelvaNia
                     {
                        
                         parts = line.Split(delimiters, 2, StringSplitOptions.None);
-                        convert_result = Double.TryParse(parts[1], out profile_length);
+                        convert_result = Double.TryParse(parts[parts.Length - 1], NumberStyles.Float | NumberStyles.AllowThousands,
+                            CultureInfo.InvariantCulture, out profile_length);
                         // Fractional lengths are truncated by the cast, e.g. 12.7 becomes 12.
                         if (profile_length > 0 && profile_length <= 100)
                         {
@@ -97,7 +100,8 @@ namespace WelvaNia
                     {
                         // Any line not starting with dwell, idle or length is a profile value, so
                         // blank lines raise a warning too.
-                        convert_result = Double.TryParse(line, out profile_value);
+                        convert_result = Double.TryParse(line, NumberStyles.Float | NumberStyles.AllowThousands,
+                            CultureInfo.InvariantCulture, out profile_value);
                         if(!convert_result)
                         {
                             MessageBox.Show("Unable to read Profile Entry ", "Loading Profile", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -141,8 +145,7 @@ namespace WelvaNia
           
             using (StreamWriter writer = new StreamWriter(s))
             {
-                // Invariant culture keeps '.' as the decimal mark; double.TryParse on import uses
-                // the current culture instead.
+                // Invariant culture keeps '.' as the decimal mark, as ImportProfile reads it.
                 writer.WriteLine("dwell=" + dwell_in_s.ToString("F3", CultureInfo.InvariantCulture));
                 writer.WriteLine("idle=" + idle_in_s.ToString("F3", CultureInfo.InvariantCulture));
                 writer.WriteLine("length=" + ProfileLength.ToString("F0", CultureInfo.InvariantCulture));
