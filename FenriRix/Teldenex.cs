@@ -120,7 +120,7 @@ namespace FenriRix
         // bytes used to send reports to device
 
         // board communicates in multiples of nine bytes (first byte is report number)
-        private byte[] mBuff = new byte[9];
+        private byte[] mBuff = new byte[REPORT_LENGTH];
 
         // The SafeHandle means the system will clean up the handle if I forget.
         private SafeFileHandle mHandle;
@@ -167,7 +167,7 @@ namespace FenriRix
 
 
             // the next two functions from HIDImports.cs provide needed information
-            Guid guidHID; ;
+            Guid guidHID;
 
             // the device's GUID
             HIDImports.HidD_GetHidGuid(out guidHID);
@@ -181,7 +181,7 @@ namespace FenriRix
 
             deviceInterfaceData = new HIDImports.SP_DEVICE_INTERFACE_DATA();
             uint i = 0;
-            deviceInterfaceData.cbSize = (int)Marshal.SizeOf(deviceInterfaceData);
+            deviceInterfaceData.cbSize = Marshal.SizeOf(deviceInterfaceData);
 
 
             for (; HIDImports.SetupDiEnumDeviceInterfaces(
@@ -307,10 +307,10 @@ namespace FenriRix
             // Disconnect has closed it.
             if (mStream.CanRead)
             {
-                byte[] buff = new byte[9];
+                byte[] buff = new byte[REPORT_LENGTH];
 
                 // this FileStream is running asynchronously
-                mStream.BeginRead(buff, 0, 9,
+                mStream.BeginRead(buff, 0, REPORT_LENGTH,
                    new AsyncCallback(OnReadData), buff);
             }
         }
@@ -373,7 +373,7 @@ namespace FenriRix
             InputReport currentReport;
             // Get the return label:
             currentReport = (InputReport)buff[1];
-            UInt64 bigTemp;
+            UInt64 serialNumber;
 
             switch (currentReport)
             {
@@ -382,14 +382,14 @@ namespace FenriRix
                         mTeldenexState.FrameNumber = ReportToDword(buff);
                         // The low 11 bits of the first dword hold the frame number, so it ranges
                         // from 0 to 2047.
-                        mTeldenexState.FrameNumber &= ((UInt32)0x7FF);
+                        mTeldenexState.FrameNumber &= 0x7FF;
 
                         // The phase angle is the little-endian 16-bit value in bytes 6..7. Byte 8
                         // holds the status flags decoded below.
                         current = buff[6] + 0x100 * buff[7];
                         mTeldenexState.PhaseAngle = (UInt32)current;
 
-                        current = (int)buff[8] & 0x08;
+                        current = buff[8] & 0x08;
                         if (current != 0)
                             mTeldenexState.RF_On = true;
                         else
@@ -397,19 +397,19 @@ namespace FenriRix
 
                         // The flag's meaning is inverted: a set 0x04 bit means the sweep direction
                         // is down. StartSweep encodes direction the same way.
-                        current = (int)(buff[8] & 0x04);
+                        current = buff[8] & 0x04;
                         if (current != 0)
                             mTeldenexState.SweepDirection = false;
                         else
                             mTeldenexState.SweepDirection = true;
 
-                        current = (int)(buff[8] & 0x02);
+                        current = buff[8] & 0x02;
                         if (current != 0)
                             mTeldenexState.SweepRepeat = true;
                         else
                             mTeldenexState.SweepRepeat = false;
 
-                        current = (int)(buff[8] & 0x40);
+                        current = buff[8] & 0x40;
                         if (current != 0)
                             mTeldenexState.ParamsChanged = true;
                         else
@@ -417,19 +417,19 @@ namespace FenriRix
 
                         // The sweep counts as active when either of the two low mode bits is set.
                         // Bit 0x02 also doubles as the repeat flag above.
-                        current = (int)(buff[8] & 0x03);
+                        current = buff[8] & 0x03;
                         if (current != 0)
                             mTeldenexState.SweepActive = true;
                         else
                             mTeldenexState.SweepActive = false;
 
-                        current = (int)(buff[8] & 0x80);
+                        current = buff[8] & 0x80;
                         if (current != 0)
                             mTeldenexState.ProfileActive = true;
                         else
                             mTeldenexState.ProfileActive = false;
 
-                        current = (int)(buff[8] & 0x10);
+                        current = buff[8] & 0x10;
                         if (current != 0)
                             mTeldenexState.SweepBidirectional = true;
                         else
@@ -437,15 +437,15 @@ namespace FenriRix
 
                         // Byte 5 carries the current profile index, which is clamped to 49 to
                         // match the 50-entry table.
-                        mTeldenexState.ProfileIndex = (UInt32)buff[5];
+                        mTeldenexState.ProfileIndex = buff[5];
                         if (mTeldenexState.ProfileIndex > 49)
                             mTeldenexState.ProfileIndex = 49;
                         break;
                     }
                 case InputReport.RFMute:
                     {
-                        current = (int)buff[3];
-                        if (current == (int)0)
+                        current = buff[3];
+                        if (current == 0)
                             mTeldenexState.RF_On = false;
                         else
                             mTeldenexState.RF_On = true;
@@ -457,13 +457,13 @@ namespace FenriRix
                     }
                 case InputReport.SerNum:
                     {
-                        bigTemp = ReportToDword(buff);
-                        mTeldenexState.RFDevParameters.VnxSerialNumber = bigTemp.ToString();
+                        serialNumber = ReportToDword(buff);
+                        mTeldenexState.RFDevParameters.VnxSerialNumber = serialNumber.ToString();
                         mReadDone.Set();
                         // The serial number decides whether the element-19 rewrite runs: serial
                         // numbers above 8400 turn it off, and all others turn it on. Until this
                         // reply arrives, Connect leaves it turned on.
-                        if (bigTemp > 8400)
+                        if (serialNumber > 8400)
                             mNeedProfileFix = false;
                         else
                             mNeedProfileFix = true;
@@ -522,13 +522,13 @@ namespace FenriRix
                     {
                         mTeldenexState.ProfileLength = ReportToDword(buff);
                         // Only the low byte of the reply is kept as the profile length.
-                        mTeldenexState.ProfileLength &= ((UInt32)0xFF);
+                        mTeldenexState.ProfileLength &= 0xFF;
                         mReadDone.Set();
                         break;
                     }
                 case InputReport.AProfile:
                     {
-                        current = (int)buff[7];
+                        current = buff[7];
                         // A reply index outside 0..49 is stored into slot 49 so the write stays
                         // inside the 50-element array.
                         if (current > 49 || current < 0)
@@ -582,7 +582,7 @@ namespace FenriRix
             GetProfileElement(19);
             switch (mTeldenexState.DeviceType)
             {
-                case 4672:
+                case PID1:
                     {
                         mTeldenexState.RFDevParameters.MinimumFrequency = 40000;
                         mTeldenexState.RFDevParameters.MaximumFrequency = 80000;
@@ -596,7 +596,7 @@ namespace FenriRix
                         ReadVnxModel();
                         break;
                     }
-                case 4673:
+                case PID2:
                     {
                         mTeldenexState.RFDevParameters.MinimumFrequency = 80000;
                         mTeldenexState.RFDevParameters.MaximumFrequency = 120000;
@@ -608,7 +608,7 @@ namespace FenriRix
                         ReadVnxModel();
                         break;
                     }
-                case 4674:
+                case PID3:
                     {
                         mTeldenexState.RFDevParameters.MinimumFrequency = 20000;
                         mTeldenexState.RFDevParameters.MaximumFrequency = 40000;
@@ -620,7 +620,7 @@ namespace FenriRix
                         ReadVnxModel();
                         break;
                     }
-                case 4675:
+                case PID4:
                     {
                         mTeldenexState.RFDevParameters.MinimumFrequency = 10000;
                         mTeldenexState.RFDevParameters.MaximumFrequency = 20000;
@@ -1242,7 +1242,7 @@ namespace FenriRix
                     mBuff[3] |= 0x10;
             }
             else
-                mBuff[3] = (byte)(0);
+                mBuff[3] = 0;
 
             // The start frame is sent as 16 bits in bytes 4..5. Only bits 0..15 are sent, and a
             // start frame of 0 leaves both bytes cleared.
@@ -1277,7 +1277,7 @@ namespace FenriRix
                     mBuff[3] |= 0x10;
             }
             else
-                mBuff[3] = (byte)(0);
+                mBuff[3] = 0;
 
             if (startframe != 0)
             {
@@ -1369,8 +1369,7 @@ namespace FenriRix
             uiTemp5 &= 0xFF;
             uiTemp5 = uiTemp5 << 24;
 
-            UInt32 uiTemp1 = uiTemp2 | uiTemp3 | uiTemp4 | uiTemp5;
-            return uiTemp1;
+            return uiTemp2 | uiTemp3 | uiTemp4 | uiTemp5;
         }
 
 
@@ -1387,8 +1386,7 @@ namespace FenriRix
             uiTemp3 &= 0xFF;
             uiTemp3 = uiTemp3 << 8;
 
-            UInt32 uiTemp1 = uiTemp2 | uiTemp3;
-            return uiTemp1;
+            return uiTemp2 | uiTemp3;
         }
 
 
