@@ -193,17 +193,17 @@ namespace RFSynth
 
             // Every error path ends with e.Cancel false, so focus can always leave; the text is
             // replaced instead of blocking.
-            switch ((int)err.Tag)
+            switch ((ErrorTags)err.Tag)
             {
 
-                case (int)ErrorTags.NonNumericError: // - alert why error is about to be cancelled
+                case ErrorTags.NonNumericError: // - alert why error is about to be cancelled
                     MessageBox.Show("Value entered is non-numeric. Last valid number will be used.", m_quantity,
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     
                     this.Text = m_SaveLastGoodText; // bring back value entered before
                     break;
 
-                case (int)ErrorTags.OutOfRangeError: // - alert why error is about to be cancelled
+                case ErrorTags.OutOfRangeError: // - alert why error is about to be cancelled
                     MessageBox.Show("Value entered is not within the valid range of "
                         + m_strRange + ". Last valid value will be used.", m_quantity,
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -211,8 +211,8 @@ namespace RFSynth
                     this.Text = m_SaveLastGoodText;
                     break;
 
-                case (int)ErrorTags.ResolutionOffLimitError: // let user enter value, where set to nearest valid resolution
-                case (int)ErrorTags.ResolutionTooFineError:
+                case ErrorTags.ResolutionOffLimitError: // let user enter value, where set to nearest valid resolution
+                case ErrorTags.ResolutionTooFineError:
                     MessageBox.Show("Value will be rounded to be within resolution of "
                         + m_Resolution.ToString("0.0") + ".", m_quantity, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     // Rounds the rejected text instead of restoring it; OnTextChanged checks the
@@ -221,7 +221,7 @@ namespace RFSynth
                     this.Text = testResult.ToString("0.0");
                     break;
                 
-                case (int)ErrorTags.NoError: // should never reach here but just in case put something
+                case ErrorTags.NoError: // should never reach here but just in case put something
                     MessageBox.Show("Value entered is not valid. Last valid number will be used.", m_quantity,
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
