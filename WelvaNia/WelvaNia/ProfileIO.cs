@@ -19,7 +19,7 @@ namespace WelvaNia
         /// Returns true whenever the file opens, even if lines fail to parse; bad lines only raise
         /// a warning box.
         /// </summary>
-        public bool ImportProfile(string filename, float max_attenuation, UInt32 max_idle, UInt32 max_dwell)
+        public bool ImportProfile(string filename, float max_phase_angle, UInt32 max_idle, UInt32 max_dwell)
         {
             // A missing or unreadable file throws from File.OpenText rather than returning false.
             using (StreamReader reader = File.OpenText(filename))
@@ -32,7 +32,7 @@ namespace WelvaNia
                 double profile_value;
 
                 // Next write position in Profile; values beyond the 100th are silently dropped.
-                UInt32 circ_buf_in = 0;
+                UInt32 profile_index = 0;
 
                 while ((line = reader.ReadLine()) != null)
                 {
@@ -108,19 +108,19 @@ namespace WelvaNia
                         }
                         else
                         {
-                            // Values are clamped to 0..max_attenuation rather than rejected.
+                            // Values are clamped to 0..max_phase_angle rather than rejected.
                             if(profile_value<0.0)
                             {
                                 profile_value = 0.0;
                             }
-                            if(profile_value> max_attenuation)
+                            if(profile_value> max_phase_angle)
                             {
-                                profile_value = max_attenuation;
+                                profile_value = max_phase_angle;
                             }
-                            if (circ_buf_in >= 0 && circ_buf_in < 100) //bounding check
+                            if (profile_index >= 0 && profile_index < 100) //bounding check
                             {
-                                Profile[circ_buf_in] = (float)profile_value;
-                                circ_buf_in++;
+                                Profile[profile_index] = (float)profile_value;
+                                profile_index++;
                             }
                         }
                     } 
@@ -140,8 +140,8 @@ namespace WelvaNia
             Stream s = File.Create(filename);
              
             // Stored milliseconds go back to seconds, e.g. 250 writes "dwell=0.250".
-            dwell_in_s = (float)DwellTime / 1000.0f;
-            idle_in_s = (float)IdleTime / 1000.0f;
+            dwell_in_s = DwellTime / 1000.0f;
+            idle_in_s = IdleTime / 1000.0f;
           
             using (StreamWriter writer = new StreamWriter(s))
             {
